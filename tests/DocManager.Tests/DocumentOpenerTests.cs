@@ -56,6 +56,7 @@ namespace DocManager.Tests
         }
 
         [Theory]
+        [InlineData(false)]
         [InlineData(true)]
         public void OpenStartsTheApplicationAndCloseClosesItGracefully(bool a_WithState)
         {

@@ -71,7 +71,9 @@ namespace DocManager
         /// <param name="a_File">File to open</param>
         public void Open(string a_File)
         {
-            Open(a_File, null);
+            Dictionary<string, string> l_Properties = new Dictionary<string, string>();
+            l_Properties.Add(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, CMCCommonDefs.RROBJ_DOCSTATE_NAME_OPENED);
+            Open(a_File, l_Properties);
         }
 
         /// <summary>
