@@ -132,6 +132,16 @@ namespace DocManager.Tests
         }
 
         [Fact]
+        public void ApplicationsThatEndAtOnceAreEachReported()
+        {
+            File.WriteAllText(this.m_File, "#!/bin/sh\nexit 0\n");
+
+            for (int i = 0; i < 50; i++)
+                this.m_Opener.Open(this.m_File, Properties(RROBJ_DOCCTRL_PROP_DOCSTATE, RROBJ_DOCSTATE_NAME_OPENED));
+            Assert.True(WaitFor(() => Closed().Length == 50));
+        }
+
+        [Fact]
         public void DocumentThatCannotStartIsNeverReported()
         {
             Run("chmod", "-x " + this.m_File);

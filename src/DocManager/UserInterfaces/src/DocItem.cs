@@ -110,7 +110,8 @@ namespace DocManager
                 else if (l_State.Equals(CMCCommonDefs.RROBJ_DOCSTATE_NAME_OPENED))
                 {
                     this.Process = Process.Start(this.Name);
-                    this.Process.EnableRaisingEvents = true;
+                    if (this.Process != null)    // Null when no new process was started.
+                        this.Process.EnableRaisingEvents = true;
                 }
             }            
         }

@@ -53,9 +53,12 @@ namespace DocManager
                 bool l_WasRunning = l_DocItem.Process != null;
                 l_DocItem.ApplyProperties();
 
-                if (!l_WasRunning && l_DocItem.Process != null && !l_DocItem.Process.HasExited)
+                if (!l_WasRunning && l_DocItem.Process != null)
                 {
                     l_DocItem.Process.Exited += new EventHandler(OnProcessExited);
+                    // Exited before the handler was attached: report it here.
+                    if (l_DocItem.Process.HasExited)
+                        OnProcessExited(l_DocItem.Process, EventArgs.Empty);
                 }
             }
             catch (Exception e)
@@ -92,7 +95,8 @@ namespace DocManager
                 DocItem l_NewItem = new DocItem();
                 l_NewItem.Name = a_File;
                 l_NewItem.Properties = a_Properties;
-                this.m_Collection.Add(l_NewItem);
+                lock (this.m_Collection)
+                    this.m_Collection.Add(l_NewItem);
 
                 // Queue a work item to process request.
                 ThreadPool.QueueUserWorkItem(new WaitCallback(ApplyProperties), l_NewItem);
@@ -132,31 +136,35 @@ namespace DocManager
                     SetProperties(a_File, a_Properties, false);
                 }
 
-                foreach (DocItem l_Item in this.m_Collection)
+                lock (this.m_Collection)
                 {
-                    if (l_Item.Name.Equals(a_File))
+                    foreach (DocItem l_Item in this.m_Collection)
                     {
-                        string l_Property;
-                        if (l_Item.Properties.TryGetValue(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, out l_Property))
+                        if (l_Item.Name.Equals(a_File))
                         {
-                            if (!l_Property.Equals(CMCCommonDefs.RROBJ_DOCSTATE_NAME_CLOSED) &&
-                                !l_Property.Equals(CMCCommonDefs.RROBJ_DOCSTATE_NAME_DO_NOT_CLOSE))
+                            string l_Property;
+                            if (l_Item.Properties.TryGetValue(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, out l_Property))
                             {
-                                l_Item.Properties.Remove(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE);
+                                if (!l_Property.Equals(CMCCommonDefs.RROBJ_DOCSTATE_NAME_CLOSED) &&
+                                    !l_Property.Equals(CMCCommonDefs.RROBJ_DOCSTATE_NAME_DO_NOT_CLOSE))
+                                {
+                                    l_Item.Properties.Remove(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE);
+                                }
                             }
-                        }
-                        if (!l_Item.Properties.TryGetValue(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, out l_Property))
-                        {
-                            l_Item.Properties.Add(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, CMCCommonDefs.RROBJ_DOCSTATE_NAME_CLOSED);
-                        }
+                            if (!l_Item.Properties.TryGetValue(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, out l_Property))
+                            {
+                                l_Item.Properties.Add(CMCCommonDefs.RROBJ_DOCCTRL_PROP_DOCSTATE, CMCCommonDefs.RROBJ_DOCSTATE_NAME_CLOSED);
+                            }
 
-                        l_DocList.Add(l_Item);
+                            l_DocList.Add(l_Item);
+                        }
                     }
                 }
 
                 foreach (DocItem l_DocItem in l_DocList)
                 {
-                    this.m_Collection.Remove(l_DocItem);
+                    lock (this.m_Collection)
+                        this.m_Collection.Remove(l_DocItem);
                     if (this.DocumentClosed != null && l_DocItem.Process != null && !l_DocItem.Process.HasExited)
                     {
                         this.DocumentClosed(l_DocItem.Name);
@@ -193,21 +201,24 @@ namespace DocManager
                 return;
             try
             {
-                foreach (DocItem l_Item in this.m_Collection)
+                lock (this.m_Collection)
                 {
-                    if (l_Item.Name.Equals(a_File))
+                    foreach (DocItem l_Item in this.m_Collection)
                     {
-                        foreach (KeyValuePair<string, string> pair in a_Properties)
+                        if (l_Item.Name.Equals(a_File))
                         {
-                            if (l_Item.Properties.ContainsKey(pair.Key))
-                                l_Item.Properties.Remove(pair.Key);
+                            foreach (KeyValuePair<string, string> pair in a_Properties)
+                            {
+                                if (l_Item.Properties.ContainsKey(pair.Key))
+                                    l_Item.Properties.Remove(pair.Key);
 
-                            l_Item.Properties.Add(pair.Key, pair.Value);
-                        }
+                                l_Item.Properties.Add(pair.Key, pair.Value);
+                            }
 
-                        if (a_Apply)
-                        {
-                            ThreadPool.QueueUserWorkItem(new WaitCallback(ApplyProperties), l_Item);
+                            if (a_Apply)
+                            {
+                                ThreadPool.QueueUserWorkItem(new WaitCallback(ApplyProperties), l_Item);
+                            }
                         }
                     }
                 }
@@ -230,14 +241,17 @@ namespace DocManager
 
             try
             {
-                foreach (DocItem l_Item in this.m_Collection)
+                lock (this.m_Collection)
                 {
-                    if (l_Item.Name.Equals(a_File))
+                    foreach (DocItem l_Item in this.m_Collection)
                     {
-                        foreach (KeyValuePair<string, string> pair in a_Properties)
+                        if (l_Item.Name.Equals(a_File))
                         {
-                            if (l_Item.Properties.ContainsKey(pair.Key))
-                                l_Item.Properties.Remove(pair.Key);
+                            foreach (KeyValuePair<string, string> pair in a_Properties)
+                            {
+                                if (l_Item.Properties.ContainsKey(pair.Key))
+                                    l_Item.Properties.Remove(pair.Key);
+                            }
                         }
                     }
                 }
@@ -262,23 +276,26 @@ namespace DocManager
             l_DocList = new ArrayList();
             try
             {
-                foreach (DocItem l_Item in this.m_Collection)
+                lock (this.m_Collection)
                 {
-                    if (l_Item.Process != null && l_Item.Process.Equals(l_Process))
+                    foreach (DocItem l_Item in this.m_Collection)
                     {
-                        if (this.DocumentClosed != null)
+                        if (l_Item.Process != null && l_Item.Process.Equals(l_Process))
                         {
-                            this.DocumentClosed(l_Item.Name);
+                            if (this.DocumentClosed != null)
+                            {
+                                this.DocumentClosed(l_Item.Name);
+                            }
+
+                            l_DocList.Add(l_Item);
                         }
-
-                        l_DocList.Add(l_Item);
                     }
-                }
 
-                // Closed documents
-                foreach (DocItem l_OldItem in l_DocList)
-                {
-                    this.m_Collection.Remove(l_OldItem);
+                    // Closed documents
+                    foreach (DocItem l_OldItem in l_DocList)
+                    {
+                        this.m_Collection.Remove(l_OldItem);
+                    }
                 }
             }
             catch (Exception ex)
