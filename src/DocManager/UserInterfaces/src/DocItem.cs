@@ -90,7 +90,7 @@ namespace DocManager
                                     }
                                     catch (IOException)
                                     {
-                                        System.Threading.Thread.Sleep(200);
+                                        Thread.Sleep(200);
                                         continue;
                                     }
 
